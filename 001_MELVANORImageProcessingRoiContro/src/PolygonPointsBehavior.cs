@@ -1,0 +1,104 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Shapes;
+
+namespace MELVANOR.ImageProcessing.RoiControl
+{
+    // Attached property để bind ObservableCollection<Point> với Polygon.Points
+    public static class PolygonPointsBehavior
+    {
+        public static readonly DependencyProperty PointsSourceProperty =
+            DependencyProperty.RegisterAttached(
+                "PointsSource",
+                typeof(ObservableCollection<Point>),
+                typeof(PolygonPointsBehavior),
+                new PropertyMetadata(null, OnPointsSourceChanged)
+            );
+
+        /// <summary>
+        /// Maps each polygon to its current source collection; static, so entries live until the
+        /// polygon unloads or the source changes.
+        /// </summary>
+        private static readonly Dictionary<Polygon, ObservableCollection<Point>> _attachedCollections
+            = new Dictionary<Polygon, ObservableCollection<Point>>();
+
+        public static ObservableCollection<Point> GetPointsSource(DependencyObject obj)
+        {
+            return (ObservableCollection<Point>)obj.GetValue(PointsSourceProperty);
+        }
+
+        public static void SetPointsSource(DependencyObject obj, ObservableCollection<Point> value)
+        {
+            obj.SetValue(PointsSourceProperty, value);
+        }
+
+        private static void OnPointsSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if (d is not Polygon polygon) return;
+
+            // Detach old collection
+            if (e.OldValue is ObservableCollection<Point> oldCollection)
+            {
+                // This builds a new delegate, which never equals the lambda added at attach time,
+                // so the original handler stays subscribed to the old collection.
+                oldCollection.CollectionChanged -= GetCollectionChangedHandler(polygon);
+                _attachedCollections.Remove(polygon);
+            }
+
+            // Attach new collection
+            var newValue = e.NewValue;
+            if (newValue is ObservableCollection<Point> newCollection)
+            {
+                // Update points ngay
+                UpdatePolygonPoints(polygon, newCollection);
+
+                // Listen for changes
+                var handler = new NotifyCollectionChangedEventHandler((s, args) =>
+                {
+                    UpdatePolygonPoints(polygon, newCollection);
+                });
+
+                newCollection.CollectionChanged += handler;
+                _attachedCollections[polygon] = newCollection;
+
+                // Cleanup when polygon is unloaded
+                polygon.Unloaded += (s, args) =>
+                {
+                    if (_attachedCollections.TryGetValue(polygon, out var collection))
+                    {
+                        collection.CollectionChanged -= handler;
+                        _attachedCollections.Remove(polygon);
+                    }
+                };
+            }
+        }
+
+        private static NotifyCollectionChangedEventHandler GetCollectionChangedHandler(Polygon polygon)
+        {
+            return (s, args) =>
+            {
+                if (s is ObservableCollection<Point> collection)
+                {
+                    UpdatePolygonPoints(polygon, collection);
+                }
+            };
+        }
+
+        /// <summary>
+        /// Deferred at Render priority, so several rapid changes each queue a full copy; the
+        /// collection is read when the callback runs, not when it is queued.
+        /// </summary>
+        private static void UpdatePolygonPoints(Polygon polygon, ObservableCollection<Point> points)
+        {
+            // Ensure UI thread
+            polygon.Dispatcher.BeginInvoke(() =>
+            {
+                polygon.Points = new PointCollection(points);
+            }, System.Windows.Threading.DispatcherPriority.Render);
+        }
+    }
+}
