@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace MELVANOR.ImageProcessing.Example;
+
+public partial class App : Application
+{
+}
