@@ -33,15 +33,12 @@ public partial class MainWindow : Window
         roiCanvas.ImageSource = Gradient(640, 480);
 
         cmbMeasureMode.ItemsSource = Enum.GetValues<MeasureMode>();
-        cmbMeasureMode.SelectedItem = MeasureMode.None;
 
         roiCanvas.MeasureStatusChanged += (s, e) => txtStatus.Text = ((MeasureStatusEventArgs)e).Message;
         roiCanvas.MeasureCompleted += (s, e) =>
         {
             var m = (MeasureCompletedEventArgs)e;
             txtStatus.Text = $"{m.MeasureType}: {m.Distance:F2} px ({m.TotalCount} measurements)";
-            // The canvas drops back to None after each measurement.
-            cmbMeasureMode.SelectedItem = roiCanvas.CurrentMeasureMode;
         };
         roiCanvas.CanvasClicked += (s, e) =>
         {
@@ -75,12 +72,6 @@ public partial class MainWindow : Window
             for (int x = 0; x < width; x++)
                 pixels[y * width + x] = (byte)(255 * (x + y) / (width + height - 2));
         return BitmapSource.Create(width, height, 96, 96, PixelFormats.Gray8, null, pixels, width);
-    }
-
-    private void CmbMeasureMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
-    {
-        if (cmbMeasureMode.SelectedItem is MeasureMode mode)
-            roiCanvas.CurrentMeasureMode = mode;
     }
 
     private void ChkMillimetres_Changed(object sender, RoutedEventArgs e)
