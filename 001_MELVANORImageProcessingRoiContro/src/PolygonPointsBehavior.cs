@@ -20,11 +20,13 @@ namespace MELVANOR.ImageProcessing.RoiControl
             );
 
         /// <summary>
-        /// Maps each polygon to its current source collection; static, so entries live until the
-        /// polygon unloads or the source changes.
+        /// Maps each polygon to its current source collection, and to the handler it added there;
+        /// static, so entries live until the polygon unloads or the source changes.
         /// </summary>
         private static readonly Dictionary<Polygon, ObservableCollection<Point>> _attachedCollections
             = new Dictionary<Polygon, ObservableCollection<Point>>();
+        private static readonly Dictionary<Polygon, NotifyCollectionChangedEventHandler> _attachedHandlers
+            = new Dictionary<Polygon, NotifyCollectionChangedEventHandler>();
 
         public static ObservableCollection<Point> GetPointsSource(DependencyObject obj)
         {
@@ -43,9 +45,9 @@ namespace MELVANOR.ImageProcessing.RoiControl
             // Detach old collection
             if (e.OldValue is ObservableCollection<Point> oldCollection)
             {
-                // This builds a new delegate, which never equals the lambda added at attach time,
-                // so the original handler stays subscribed to the old collection.
-                oldCollection.CollectionChanged -= GetCollectionChangedHandler(polygon);
+                // Remove the handler that was added at attach time
+                if (_attachedHandlers.Remove(polygon, out var oldHandler))
+                    oldCollection.CollectionChanged -= oldHandler;
                 _attachedCollections.Remove(polygon);
             }
 
@@ -64,14 +66,28 @@ namespace MELVANOR.ImageProcessing.RoiControl
 
                 newCollection.CollectionChanged += handler;
                 _attachedCollections[polygon] = newCollection;
+                _attachedHandlers[polygon] = handler;
 
                 // Cleanup when polygon is unloaded
                 polygon.Unloaded += (s, args) =>
                 {
-                    if (_attachedCollections.TryGetValue(polygon, out var collection))
+                    if (_attachedCollections.TryGetValue(polygon, out var collection)
+                        && _attachedHandlers.Remove(polygon, out var attached))
                     {
-                        collection.CollectionChanged -= handler;
+                        collection.CollectionChanged -= attached;
                         _attachedCollections.Remove(polygon);
+                    }
+                };
+
+                // Attach again when the polygon is loaded again and this is still its source
+                polygon.Loaded += (s, args) =>
+                {
+                    if (!_attachedCollections.ContainsKey(polygon) && GetPointsSource(polygon) == newCollection)
+                    {
+                        UpdatePolygonPoints(polygon, newCollection);
+                        newCollection.CollectionChanged += handler;
+                        _attachedCollections[polygon] = newCollection;
+                        _attachedHandlers[polygon] = handler;
                     }
                 };
             }

@@ -724,15 +724,18 @@ namespace MELVANOR.ImageProcessing.RoiControl.Controls
         {
             if (this.ROIItems != null)
             {
-                // Subscribe to collection changed to track new items
+                // Subscribe to collection changed to track new items (once, though Loaded fires again)
+                ROIItems.CollectionChanged -= ROIItems_CollectionChanged;
                 ROIItems.CollectionChanged += ROIItems_CollectionChanged;
                 
                 // Subscribe to existing items
                 foreach (var item in ROIItems)
                 {
+                    item.PropertyChanged -= ROI_PropertyChanged;
                     item.PropertyChanged += ROI_PropertyChanged;
                     if (item is PolygonROI polygon)
                     {
+                        polygon.Points.CollectionChanged -= Points_CollectionChanged;
                         polygon.Points.CollectionChanged += Points_CollectionChanged;
                     }
                 }
