@@ -59,10 +59,7 @@ namespace MELVANOR.ImageProcessing.RoiControl
                 UpdatePolygonPoints(polygon, newCollection);
 
                 // Listen for changes
-                var handler = new NotifyCollectionChangedEventHandler((s, args) =>
-                {
-                    UpdatePolygonPoints(polygon, newCollection);
-                });
+                var handler = GetCollectionChangedHandler(polygon);
 
                 newCollection.CollectionChanged += handler;
                 _attachedCollections[polygon] = newCollection;
