@@ -26,8 +26,7 @@ namespace MELVANOR.ImageProcessing.RoiControl
             }
             if (value is ObservableCollection<Point> observableList)
             {
-                var pointCollection = new PointCollection(observableList);
-                return pointCollection;
+                return new PointCollection(observableList);
             }
             if (value is IEnumerable<Point> enumerable)
             {

@@ -52,8 +52,7 @@ namespace MELVANOR.ImageProcessing.RoiControl
             }
 
             // Attach new collection
-            var newValue = e.NewValue;
-            if (newValue is ObservableCollection<Point> newCollection)
+            if (e.NewValue is ObservableCollection<Point> newCollection)
             {
                 // Update points ngay
                 UpdatePolygonPoints(polygon, newCollection);

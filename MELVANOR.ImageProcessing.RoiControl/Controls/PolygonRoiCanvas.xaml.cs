@@ -438,10 +438,9 @@ namespace MELVANOR.ImageProcessing.RoiControl.Controls
                 if (_ptlTempLine != null) _measureOverlay!.Children.Remove(_ptlTempLine);
                 _ptlTempDot1 = _ptlTempDot2 = null; _ptlTempLine = null;
                 _ptlTempL1 = _ptlTempL2 = null; _ptlClickCount = 0;
-                var f = grp.FootPoint;
                 // For point-to-line, the pair reported is the measured point and its foot point on
                 // the line, not the two line endpoints.
-                RaiseMeasureCompleted(grp.P, f, grp.Distance, MeasureCount, "PointToLine");
+                RaiseMeasureCompleted(grp.P, grp.FootPoint, grp.Distance, MeasureCount, "PointToLine");
                 CurrentMeasureMode = MeasureMode.None;
             }
         }
@@ -545,8 +544,7 @@ namespace MELVANOR.ImageProcessing.RoiControl.Controls
                 else if (_mDraggingRole == "DotL2") ptl.L2 = pos;
                 else if (_mDraggingRole == "DotP") ptl.P = pos;
                 ptl.UpdateVisuals(FormatDistance(ptl.Distance));
-                var f = ptl.FootPoint;
-                RaiseMeasureCompleted(ptl.P, f, ptl.Distance, MeasureCount, "PointToLine");
+                RaiseMeasureCompleted(ptl.P, ptl.FootPoint, ptl.Distance, MeasureCount, "PointToLine");
             }
             e.Handled = true;
         }
@@ -668,8 +666,7 @@ namespace MELVANOR.ImageProcessing.RoiControl.Controls
 
         protected virtual void OnCanvasClicked(System.Windows.Point position)
         {
-            var args = new CanvasClickedEventArgs(CanvasClickedEvent, position);
-            RaiseEvent(args);
+            RaiseEvent(new CanvasClickedEventArgs(CanvasClickedEvent, position));
         }
 
         protected virtual void OnRightClick()
